@@ -1,0 +1,26 @@
+using System;
+
+namespace Lorritor.DBInstall
+{
+    #region
+
+    #endregion
+
+    internal class InstallHandlerException : Exception
+    {
+        #region Constructors
+
+        public InstallHandlerException(InstallHandlerFailureReasonEnum failureReason, string message) : base(message)
+        {
+            InstallHandlerFailureReasonEnum = failureReason;
+        }
+
+        #endregion
+
+        #region Properties
+
+        public InstallHandlerFailureReasonEnum InstallHandlerFailureReasonEnum { get; private set; }
+
+        #endregion
+    }
+}

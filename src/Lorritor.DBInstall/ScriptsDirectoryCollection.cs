@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Lorritor.DBInstall
+{
+    #region
+
+    #endregion
+
+    internal class ScriptsDirectoryCollection : List<ScriptsDirectoryItem>
+    {
+        #region Constructors
+
+        public ScriptsDirectoryCollection(IEnumerable<string> scriptDirectories, Version currentVersion, Version toVersion)
+        {
+            var list = scriptDirectories.Select(scriptDirectory => new ScriptsDirectoryItem(scriptDirectory, currentVersion, toVersion)).ToList();
+
+            AddRange(list);
+        }
+        #endregion
+
+        #region Methods
+
+        public IEnumerable<ScriptsDirectoryItem> GetListToRun()
+        {
+            return this.Where(o => o.ShouldRun).OrderBy(o => o.DirectoryVersion);
+        }
+
+        #endregion
+    }
+}
