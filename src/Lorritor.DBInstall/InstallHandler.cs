@@ -267,7 +267,7 @@ namespace Lorritor.DBInstall
 
                 using (DacPackage package = DacPackage.Load(dacpacSchemaFilePath))
                 {
-                    var dacServices = new DacServices(sqlConnection.Connection.ConnectionString);
+                    var dacServices = new DacServices(connection.SqlConnectionStringBuilder.ConnectionString);
                     dacServices.Message += dacServices_Message;
                     // Publish the package to the database with project-specific deployment options.
                     var dacDeployOptions = new DacDeployOptions { BlockOnPossibleDataLoss = false, GenerateSmartDefaults = true, CommandTimeout = DefaultConnectionTimeout };
