@@ -22,12 +22,12 @@ namespace Lorritor.DBInstall.Ext
         private void HandleIgnoreCreateItemsDeploymentPlanModifier(DeploymentPlanContributorContext context,
             Version currentTargetVersion)
         {
-            DeploymentStep step1 = context.PlanHandle.Head;
+            DeploymentStep step = context.PlanHandle.Head;
 
             var stepsToRemove = new List<CreateElementStep>();
-            while (step1 != null)
+            while (step != null)
             {
-                CreateElementStep createElementStep = step1 as CreateElementStep;
+                CreateElementStep createElementStep = step as CreateElementStep;
                 if (createElementStep != null
                     && createElementStep.SourceElement.ObjectType.Name.Equals(
                         "Procedure",
@@ -38,7 +38,7 @@ namespace Lorritor.DBInstall.Ext
                 {
                     stepsToRemove.Add(createElementStep);
                 }
-                step1 = step1.Next;
+                step = step.Next;
             }
             RemoveExecutionSteps(context, stepsToRemove);
         }
@@ -79,12 +79,12 @@ namespace Lorritor.DBInstall.Ext
                 return;
             }
 
-            DeploymentStep step1 = context.PlanHandle.Head;
+            DeploymentStep step = context.PlanHandle.Head;
 
             var stepsToRemove = new List<AlterElementStep>();
-            while (step1 != null)
+            while (step != null)
             {
-                AlterElementStep alterElementStep = step1 as AlterElementStep;
+                AlterElementStep alterElementStep = step as AlterElementStep;
                 if (alterElementStep != null)
                 {
                     TSqlScript tSqlScript = alterElementStep.Script as TSqlScript;
@@ -132,7 +132,7 @@ namespace Lorritor.DBInstall.Ext
                         }
                     }
                 }
-                step1 = step1.Next;
+                step = step.Next;
             }
             RemoveExecutionSteps(context, stepsToRemove);
         }

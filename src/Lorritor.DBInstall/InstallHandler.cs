@@ -100,7 +100,7 @@ namespace Lorritor.DBInstall
 
         private bool CreateDbIfNotExists(InstallSqlConnection connection, InstallDbProperties dbProperties)
         {
-            var isDbExits = true;
+            var isDbExists = true;
             WriteToLog("Create Db If needed");
             WriteToLog(dbProperties.ToString());
             if (dbProperties.DbType == InstallDbTypeEnum.Azure)
@@ -116,11 +116,11 @@ namespace Lorritor.DBInstall
                     WriteToLog("Db does not exist");
                     CreateDb(sqlConnectionToMaster, connection.DbName);
                     WriteToLog("Db Created");
-                    isDbExits = false;
+                    isDbExists = false;
                 }
             }
 
-            return !isDbExits;
+            return !isDbExists;
         }
 
         private InstallDbProperties GetDbProperties(InstallSqlConnection connection)
@@ -285,23 +285,23 @@ namespace Lorritor.DBInstall
 
         private void UpdateDacDeployOptionsByTargetDbType(DbInstallStateData stateData, DacDeployOptions dacDeployOptions)
         {
-            var excludeObjecTypes = new List<ObjectType>();
+            var excludeObjectTypes = new List<ObjectType>();
             if (stateData.InstallDbProperties.DbType == InstallDbTypeEnum.Azure)
             {
                 dacDeployOptions.AllowIncompatiblePlatform = true;
 
-                excludeObjecTypes.Add(ObjectType.ClrUserDefinedTypes);
-                excludeObjecTypes.Add(ObjectType.ServerRoleMembership);
-                excludeObjecTypes.Add(ObjectType.RemoteServiceBindings);
-                excludeObjecTypes.Add(ObjectType.LinkedServers);
+                excludeObjectTypes.Add(ObjectType.ClrUserDefinedTypes);
+                excludeObjectTypes.Add(ObjectType.ServerRoleMembership);
+                excludeObjectTypes.Add(ObjectType.RemoteServiceBindings);
+                excludeObjectTypes.Add(ObjectType.LinkedServers);
             }
             else
             {
-                excludeObjecTypes.Add(ObjectType.MessageTypes);
-                excludeObjecTypes.Add(ObjectType.PartitionFunctions);
+                excludeObjectTypes.Add(ObjectType.MessageTypes);
+                excludeObjectTypes.Add(ObjectType.PartitionFunctions);
             }
 
-            dacDeployOptions.ExcludeObjectTypes = excludeObjecTypes.ToArray();
+            dacDeployOptions.ExcludeObjectTypes = excludeObjectTypes.ToArray();
         }
 
         private static void UpdateDacDeployOptionsByTargetVersion(Version targetVersion, DacDeployOptions dacDeployOptions)
