@@ -33,7 +33,7 @@ namespace Lorritor.DBInstall
 
         private const int DefaultConnectionTimeout = 60*60*5;
 
-        private const string DeploymentContributorExtName = "DBInstall.Ext.DbDeploymentPlanModifierExt";
+        private const string DeploymentContributorExtName = DbDeploymentPlanModifierExt.ContributorId;
 
         private readonly StringBuilder _logStringBuilder = new StringBuilder();
 
