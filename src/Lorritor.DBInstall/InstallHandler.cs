@@ -132,7 +132,7 @@ namespace Lorritor.DBInstall
                 using (var sqlConnection = CreateInstallSqlConnectionToMaster(connection).BuildAndOpenSqlConnection())
                 using (var command = sqlConnection.CreateCommandNoTimeout())
                 {
-                    command.CommandText = string.Format(GetSqlVersionCommand);
+                    command.CommandText = GetSqlVersionCommand;
 
                     using (var dataReader = command.ExecuteReader())
                     {

@@ -14,9 +14,7 @@ namespace Lorritor.DBInstall
 
         public ScriptsDirectoryCollection(IEnumerable<string> scriptDirectories, Version currentVersion, Version toVersion)
         {
-            var list = scriptDirectories.Select(scriptDirectory => new ScriptsDirectoryItem(scriptDirectory, currentVersion, toVersion)).ToList();
-
-            AddRange(list);
+            AddRange(scriptDirectories.Select(scriptDirectory => new ScriptsDirectoryItem(scriptDirectory, currentVersion, toVersion)));
         }
         #endregion
 
