@@ -2,10 +2,6 @@ using System;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     internal class InstallHandlerException : Exception
     {
         #region Constructors

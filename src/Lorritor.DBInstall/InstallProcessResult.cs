@@ -2,10 +2,6 @@ using System;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     public class InstallProcessResult
     {
         #region Constructors

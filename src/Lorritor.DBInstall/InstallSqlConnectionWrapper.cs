@@ -4,10 +4,6 @@ using System.Data.SqlClient;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     public class InstallSqlConnectionWrapper : IDisposable
     {
         #region Constructors

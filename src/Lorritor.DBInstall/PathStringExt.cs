@@ -4,10 +4,6 @@ using System.Linq;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     internal static class PathStringExt
     {
         #region Methods

@@ -4,10 +4,6 @@ using System.Linq;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     internal class ScriptsDirectoryCollection : List<ScriptsDirectoryItem>
     {
         #region Constructors

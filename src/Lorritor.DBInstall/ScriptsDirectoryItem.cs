@@ -3,10 +3,6 @@ using System.IO;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     internal class ScriptsDirectoryItem
     {
         #region Constructors

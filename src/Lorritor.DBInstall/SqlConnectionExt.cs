@@ -2,10 +2,6 @@ using System.Data.SqlClient;
 
 namespace Lorritor.DBInstall
 {
-    #region
-
-    #endregion
-
     public static class SqlConnectionExt
     {
         #region Methods
